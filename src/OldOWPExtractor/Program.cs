@@ -56,7 +56,7 @@ namespace OldOWPExtractor
                         Console.WriteLine(
                             $"[{iterator++}] File: {fileHeader.Path} " +
                             $"| Size: {fileHeader.Size:0,0} bytes " +
-                            $"|  Start: {fileHeader.StartPositon:0,0} bytes");
+                            $"|  Start: {fileHeader.StartPosition:0,0} bytes");
 
                         var normalized = Path.Combine(outputDirectory, Path.GetDirectoryName(fileHeader.Path));
                         var fsOutput = Path.Combine(
@@ -72,7 +72,7 @@ namespace OldOWPExtractor
                         if (!Directory.Exists(normalized))
                             Directory.CreateDirectory(normalized);
 
-                        br.BaseStream.Seek(fileHeader.StartPositon, SeekOrigin.Begin);
+                        br.BaseStream.Seek(fileHeader.StartPosition, SeekOrigin.Begin);
                         var file2Write = br.ReadBytes((int)fileHeader.Size);
                         File.WriteAllBytes(fsOutput, file2Write);
                     }
@@ -98,7 +98,7 @@ namespace OldOWPExtractor
                 {
                     fileHeader.Unknown = br.ReadBytes(8);
                     fileHeader.Size = br.ReadUInt32();
-                    fileHeader.StartPositon = br.ReadUInt32();
+                    fileHeader.StartPosition = br.ReadUInt32();
                     fileHeader.Path = br.ReadString();
                 }
             }
@@ -110,7 +110,7 @@ namespace OldOWPExtractor
     {
         public byte[] Unknown;
         public uint Size;
-        public uint StartPositon;
+        public uint StartPosition;
         public string Path;
     }
 }
