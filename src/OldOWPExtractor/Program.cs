@@ -58,9 +58,9 @@ namespace OldOWPExtractor
                             $"| Size: {fileHeader.Size:0,0} bytes " +
                             $"|  Start: {fileHeader.StartPosition:0,0} bytes");
 
-                        var normalized = Path.Combine(outputDirectory, Path.GetDirectoryName(fileHeader.Path));
+                        var entryDirectory = Path.Combine(outputDirectory, Path.GetDirectoryName(fileHeader.Path));
                         var fsOutput = Path.Combine(
-                            normalized,
+                            entryDirectory,
                             Path.GetFileName(fileHeader.Path));
 
                         if (!IsInsideDirectory(outputDirectory, fsOutput))
@@ -69,8 +69,8 @@ namespace OldOWPExtractor
                             continue;
                         }
 
-                        if (!Directory.Exists(normalized))
-                            Directory.CreateDirectory(normalized);
+                        if (!Directory.Exists(entryDirectory))
+                            Directory.CreateDirectory(entryDirectory);
 
                         br.BaseStream.Seek(fileHeader.StartPosition, SeekOrigin.Begin);
                         var file2Write = br.ReadBytes((int)fileHeader.Size);
